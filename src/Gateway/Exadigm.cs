@@ -1,0 +1,100 @@
+namespace Gateway {
+	using System;
+	using System.Net.Sockets;
+	using System.Text;
+
+	/// <summary>
+	/// Both methods share one static 5000-byte buffer, so overlapping calls can overwrite each
+	/// other's request or reply.
+	/// </summary>
+	public static class Exadigm {
+		private static byte[] bytes = new byte[5000];
+
+		public static string Send(string url, string args) {
+		    Console.WriteLine(url);
+		    Console.WriteLine(args);
+			TcpClient tcp = null;
+			NetworkStream stream = null;
+			string data = "";
+            
+			try {
+                int timeout = 0;
+                string[] addresses = url.Split('|');
+                if (addresses.Length > 1)
+                {
+                    url = addresses[0];
+                    timeout = int.Parse(addresses[1]);
+                }
+                
+                addresses = url.Split(':');
+				tcp = new TcpClient();
+                // The connect wait is capped at 3000 ms; if it has not finished by then, Connected
+                // is false and the caller gets ERROR_CONNECTION.
+                tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000);
+
+				if (!tcp.Connected) {
+					data = "ERROR_CONNECTION";
+				} else {
+                    if (timeout > 0)
+                        tcp.ReceiveTimeout = timeout;
+					stream = tcp.GetStream();
+					int length = Encoding.ASCII.GetBytes(args, 0, args.Length, bytes, 0);
+					stream.Write(bytes, 0, length);
+					stream.Flush();
+					// Only one Read is made, so a reply longer than 5000 bytes or split across
+					// packets comes back truncated.
+					int index = stream.Read(bytes, 0, bytes.Length);
+					data = Encoding.ASCII.GetString(bytes, 0, index);
+				}
+			} catch (Exception ex) {
+                Console.WriteLine(ex.StackTrace);
+				// Any exception, including a malformed url or port, is reported as ERROR_READ.
+				data = "ERROR_READ";
+			} finally {
+				if (stream != null) stream.Close();
+				if (tcp != null) tcp.Close();
+			}
+
+		    Console.WriteLine(data);
+			return data;
+		}
+
+		/// <summary>
+		/// Async void cannot be awaited; the reply reaches the caller only through the callback.
+		/// </summary>
+		public static async void SendAsync(string url, string args, Melsalio.Callback callback) {
+
+		    Console.WriteLine(url);
+		    Console.WriteLine(args);
+            TcpClient tcp = null;
+			NetworkStream stream = null;
+			string data = "";
+            
+			try {
+				string[] addresses = url.Split(':');
+                tcp = new TcpClient();
+                tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000);
+
+				if (!tcp.Connected) {
+					data = "ERROR_CONNECTION";
+				} else {
+					stream = tcp.GetStream();
+					int length = Encoding.ASCII.GetBytes(args, 0, args.Length, bytes, 0);
+					stream.Write(bytes, 0, length);
+					stream.Flush();
+					int index = await stream.ReadAsync(bytes, 0, bytes.Length);
+					data = Encoding.ASCII.GetString(bytes, 0, index);
+				}
+			} catch (Exception ex) {
+			    Console.WriteLine(ex.StackTrace);
+				data = "ERROR_READ";
+			} finally {
+				if (stream != null) stream.Close();
+				if (tcp != null) tcp.Close();
+			}
+            
+            Console.WriteLine(data);
+			callback.Callback("gw_exadigm", new object[] { data });
+		}
+	}
+}
