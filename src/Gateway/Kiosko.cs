@@ -417,6 +417,6 @@ namespace Melsalio
 {
     public interface Callback
     {
-        void Callback(string op, object[] args);
+        void Callback(string op, params object[] args);
     }
 }
