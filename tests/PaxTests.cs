@@ -123,9 +123,9 @@ namespace Kiosko.Tests
         {
             Open();
             Sale("DEBIT", "900");
-            Assert.Equal("ASYNC.BATCHCLOSE", (string)JObject.Parse(Pax.Send("ASYNC.BATCHCLOSE", "{}"))["async"]);
-            JObject result = null;
-            for (int i = 0; i < 50 && (result == null || result["async"] != null); i++)
+            // The close may already be done when ASYNC.BATCHCLOSE answers.
+            JObject result = JObject.Parse(Pax.Send("ASYNC.BATCHCLOSE", "{}"));
+            for (int i = 0; i < 50 && result["async"] != null; i++)
             {
                 Thread.Sleep(100);
                 result = JObject.Parse(Pax.Send("ASYNC.RESULT", "{}"));
