@@ -28,9 +28,9 @@ namespace Gateway {
                 
                 addresses = url.Split(':');
 				tcp = new TcpClient();
-                // The connect wait is capped at 3000 ms; if it has not finished by then, Connected
-                // is false and the caller gets ERROR_CONNECTION.
-                tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000);
+                // The connect wait is capped at 3000 ms; if it has not finished by then or was
+                // refused, Connected is false and the caller gets ERROR_CONNECTION.
+                try { tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
 
 				if (!tcp.Connected) {
 					data = "ERROR_CONNECTION";
@@ -73,7 +73,7 @@ namespace Gateway {
 			try {
 				string[] addresses = url.Split(':');
                 tcp = new TcpClient();
-                tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000);
+                try { tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
 
 				if (!tcp.Connected) {
 					data = "ERROR_CONNECTION";

@@ -29,9 +29,9 @@ namespace Gateway {
                 aux = url.Split(':');
 
                 tcp = new TcpClient();
-                // Waits at most 3000 ms for the connection. Connected is checked next because Wait
-                // only times out and does not throw.
-                tcp.ConnectAsync(aux[0], int.Parse(aux[1])).Wait(3000);
+                // Waits at most 3000 ms for the connection. Connected is checked next: a timeout
+                // or a refused connection leaves it false.
+                try { tcp.ConnectAsync(aux[0], int.Parse(aux[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
                 if (!tcp.Connected) {
                     response = "ERROR_CONNECTION";
                 } else {
@@ -93,7 +93,7 @@ namespace Gateway {
                 string[] aux = url.Split(':');
 
                 tcp = new TcpClient();
-                tcp.ConnectAsync(aux[0], int.Parse(aux[1])).Wait(3000);
+                try { tcp.ConnectAsync(aux[0], int.Parse(aux[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
                 if (!tcp.Connected) {
                     response = "ERROR_CONNECTION";
                 } else {
