@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace Kiosko.Tests
@@ -16,7 +16,7 @@ namespace Kiosko.Tests
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Task.Run(() =>
+            new Thread(() =>
             {
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
@@ -26,7 +26,7 @@ namespace Kiosko.Tests
                     client.GetStream().Write(reply, 0, reply.Length);
                 }
                 listener.Stop();
-            });
+            }).Start();
             return "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
@@ -53,6 +53,14 @@ namespace Kiosko.Tests
             Assert.Equal("ACK:PING", Send(gateway, Terminal() + "|2000", "PING"));
             Assert.Equal("ERROR_CONNECTION", Send(gateway, ClosedPort(), "PING"));
             Assert.Equal("ERROR_READ", Send(gateway, "127.0.0.1", "PING"));
+
+            // Calls that overlap each get their own reply.
+            string[] requests = Enumerable.Range(0, 64).Select(i => new string((char)('0' + i), 4000)).ToArray();
+            string[] replies = new string[requests.Length];
+            Thread[] calls = Enumerable.Range(0, requests.Length).Select(i => new Thread(() => replies[i] = Send(gateway, Terminal(), requests[i]))).ToArray();
+            foreach (Thread call in calls) call.Start();
+            foreach (Thread call in calls) call.Join();
+            Assert.Equal(requests.Select(r => "ACK:" + r), replies);
         }
 
         [Fact]

@@ -4,15 +4,13 @@ namespace Gateway {
 	using System.Text;
 
 	/// <summary>
-	/// Both methods share one static 5000-byte buffer, so overlapping calls can overwrite each
-	/// other's request or reply.
+	/// Each call has its own 5000-byte buffer, which caps a request and a reply.
 	/// </summary>
 	public static class Exadigm {
-		private static byte[] bytes = new byte[5000];
-
 		public static string Send(string url, string args) {
 		    Console.WriteLine(url);
 		    Console.WriteLine(args);
+			byte[] bytes = new byte[5000];
 			TcpClient tcp = null;
 			NetworkStream stream = null;
 			string data = "";
@@ -66,6 +64,7 @@ namespace Gateway {
 
 		    Console.WriteLine(url);
 		    Console.WriteLine(args);
+			byte[] bytes = new byte[5000];
             TcpClient tcp = null;
 			NetworkStream stream = null;
 			string data = "";

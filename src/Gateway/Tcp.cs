@@ -5,15 +5,12 @@ using System.Net.Sockets;
 namespace Gateway {
     public static class Tcp {
 
-        /// <summary>
-        /// Shared by every call, including concurrent SendAsync calls. It caps a request and a
-        /// reply at 5000 bytes, and a reply is read with a single Read.
-        /// </summary>
-        static byte[] bytes = new byte[5000];
-
         public static string Send(string url, string args, bool  base64) {
             Console.WriteLine(url);
             Console.WriteLine(args);
+            // Each call has its own buffer. It caps a request and a reply at 5000 bytes, and a
+            // reply is read with a single Read.
+            byte[] bytes = new byte[5000];
             TcpClient tcp = null;
             NetworkStream stream = null;
 
@@ -85,6 +82,7 @@ namespace Gateway {
         public async static void SendAsync(string url, string args, Melsalio.Callback callback, string op) {
             Console.WriteLine(url);
             Console.WriteLine(args);
+            byte[] bytes = new byte[5000];
             TcpClient tcp = null;
             NetworkStream stream = null;
 
