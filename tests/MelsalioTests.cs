@@ -83,6 +83,7 @@ namespace Kiosko.Tests
             TwilioClient.SetRestClient(new TwilioRestClient("YOUR_ACCOUNT_SID", "YOUR_AUTH_TOKEN", httpClient: http));
             Assert.Null(SMS.Send("555123456", "5557654321", "hola", null));
             Assert.Null(SMS.Send("5551234567", "57654321", "hola", null));
+            Assert.Equal("Invalid URI: The format of the URI could not be determined.", SMS.Send("5551234567", "5557654321", "hola", "promo.png"));
             Assert.Empty(http.Requests);
 
             Assert.Equal("0", SMS.Send("5551234567", "5557654321", "hola", "http://localhost/promo.png"));

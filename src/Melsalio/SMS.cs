@@ -34,13 +34,13 @@ namespace Melsalio
 
             List<Uri> mediaUrl = null;
 
-            // A null or empty link sends text only, since a null media list adds no picture.
-            if (media != null && media.Length > 0) {
-                mediaUrl = new List<Uri>();
-                // A malformed link throws outside the try block.
-                mediaUrl.Add(new Uri(media));
-            }
             try {
+                // A null or empty link sends text only, since a null media list adds no picture.
+                if (media != null && media.Length > 0) {
+                    mediaUrl = new List<Uri>();
+                    // A malformed link throws here, and its message is returned.
+                    mediaUrl.Add(new Uri(media));
+                }
                 string accountSID = "YOUR_ACCOUNT_SID";
                 string authToken = "YOUR_AUTH_TOKEN";
                 TwilioClient.Init(accountSID, authToken);
