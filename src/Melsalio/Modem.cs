@@ -19,9 +19,9 @@ namespace Melsalio
 
 		/// <summary>
 		/// Returns the first COM name found under any instance of this USB device id in the
-		/// registry, or null when the device was never enumerated.
+		/// registry that is among the present ports, or null when there is none.
 		/// </summary>
-		private static string Port(string vidpid)
+		private static string Port(string vidpid, string[] ports)
 		{
 			Microsoft.Win32.RegistryKey r = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\USB\\" + vidpid);
 			if (r == null) return null;
@@ -31,7 +31,7 @@ namespace Melsalio
 				if (s != null)
 				{
 					string port = Convert.ToString(s.GetValue("PortName"));
-					if (port.StartsWith("COM")) return port;
+					if (port.StartsWith("COM") && Array.IndexOf(ports, port) != -1) return port;
 				}
 			}
 			return null;
@@ -48,7 +48,7 @@ namespace Melsalio
 			// currently present, so an unplugged modem's stale entry is skipped.
 			foreach (string vidpid in new string[] { "VID_0572&PID_1349", "VID_0572&PID_1329", "VID_047E&PID_2892" })
 			{
-				string port = Port(vidpid);
+				string port = Port(vidpid, ports);
 				if (port != null) 
 				{
 					if (Array.IndexOf(ports, port) != -1) return port;
