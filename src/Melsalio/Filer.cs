@@ -71,10 +71,11 @@ namespace Melsalio
 			sfd.InitialDirectory = Environment.GetFolderPath (Environment.SpecialFolder.Personal);
 			if (sfd.ShowDialog() != DialogResult.OK) return false;
 			if (sfd.FileName.Length == 0) return false;
-			Stream fs = sfd.OpenFile();
-			byte[] bytes = Encoding.ASCII.GetBytes(text);
-			fs.Write(bytes, 0, bytes.Length);
-			fs.Close();
+			using (Stream fs = sfd.OpenFile())
+			{
+				byte[] bytes = Encoding.ASCII.GetBytes(text);
+				fs.Write(bytes, 0, bytes.Length);
+			}
 			return true;
 		}
 

@@ -23,15 +23,17 @@ namespace Melsalio
 		/// </summary>
 		private static string Port(string vidpid, string[] ports)
 		{
-			Microsoft.Win32.RegistryKey r = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\USB\\" + vidpid);
-			if (r == null) return null;
-			foreach (string key in r.GetSubKeyNames ())
+			using (Microsoft.Win32.RegistryKey r = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum\\USB\\" + vidpid))
 			{
-				Microsoft.Win32.RegistryKey s = r.OpenSubKey(key + "\\Device Parameters");
-				if (s != null)
+				if (r == null) return null;
+				foreach (string key in r.GetSubKeyNames ())
 				{
-					string port = Convert.ToString(s.GetValue("PortName"));
-					if (port.StartsWith("COM") && Array.IndexOf(ports, port) != -1) return port;
+					using (Microsoft.Win32.RegistryKey s = r.OpenSubKey(key + "\\Device Parameters"))
+					if (s != null)
+					{
+						string port = Convert.ToString(s.GetValue("PortName"));
+						if (port.StartsWith("COM") && Array.IndexOf(ports, port) != -1) return port;
+					}
 				}
 			}
 			return null;
@@ -59,7 +61,7 @@ namespace Melsalio
 		
 		/// <summary>
 		/// Pass "AUTO" to detect the port; a null port throws on Equals. Returns false if no port
-		/// is found, it cannot open, or the modem never answers OK.
+		/// is found, it cannot open, or the modem never answers OK; then no port is held.
 		/// </summary>
 		public static bool Connect(Callback callback, string port)
 		{
@@ -86,7 +88,7 @@ namespace Melsalio
 				rsp = Call ("AT");
 				if (rsp != null && rsp.Equals ("OK")) break;
 			}
-			if (rsp == null || !rsp.Equals ("OK")) return false; 
+			if (rsp == null || !rsp.Equals ("OK")) { Disconnect (); return false; }
 
 			// Activa el ID.
 			foreach (string cmd in new string[] { "AT#CID=1", "AT+VCID=1", "AT#CC1", "AT*ID1", "AT%CCID=1", "AT#CLS=8#CID=1" })
@@ -94,7 +96,7 @@ namespace Melsalio
 				rsp = Call (cmd);
 				if (rsp != null && rsp.Equals ("OK")) break;
 			}
-			if (rsp == null || !rsp.Equals ("OK")) return false;
+			if (rsp == null || !rsp.Equals ("OK")) { Disconnect (); return false; }
 
 			// Notifica mensajes del modem.
 			modem.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler (Received);

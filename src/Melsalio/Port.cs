@@ -9,20 +9,22 @@ namespace Melsalio
 		// Regresa los puertos USB de serie existentes.
 		public static string List()
 		{
-			RegistryKey key = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
-			if (key == null) return null;
-			string list = "";
-			foreach (string name in key.GetValueNames())
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM"))
 			{
-				if (!name.ToLower().Contains("usbser") && !name.ToLower().Contains("prolificserial")) continue;
-				string port = Convert.ToString(key.GetValue(name)).ToUpper();
-				if (port.StartsWith("COM"))
+				if (key == null) return null;
+				string list = "";
+				foreach (string name in key.GetValueNames())
 				{
-					if (list.Length > 0) list += "|";
-					list += port;
+					if (!name.ToLower().Contains("usbser") && !name.ToLower().Contains("prolificserial")) continue;
+					string port = Convert.ToString(key.GetValue(name)).ToUpper();
+					if (port.StartsWith("COM"))
+					{
+						if (list.Length > 0) list += "|";
+						list += port;
+					}
 				}
+				return list;
 			}
-			return list;
 		}
 	}
 }
