@@ -51,10 +51,7 @@ namespace Melsalio
 			foreach (string vidpid in new string[] { "VID_0572&PID_1349", "VID_0572&PID_1329", "VID_047E&PID_2892" })
 			{
 				string port = Port(vidpid, ports);
-				if (port != null) 
-				{
-					if (Array.IndexOf(ports, port) != -1) return port;
-				}
+				if (port != null) return port;
 			}
 			return null;
 		}
