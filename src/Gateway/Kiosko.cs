@@ -89,23 +89,23 @@ namespace Gateway
                     comm = new POSLink.CommSetting();
                     if (jargs.GetValue("TimeOut") != null)
                     {
-                        comm.TimeOut = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("TimeOut");
+                        comm.TimeOut = jargs.Value<String>("TimeOut");
                     }
                     if (jargs.GetValue("CommType") != null)
                     {
-                        comm.CommType = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("CommType");
+                        comm.CommType = jargs.Value<String>("CommType");
                     }
                     if (jargs.GetValue("DestIP") != null)
                     {
-                        comm.DestIP = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("DestIP");
+                        comm.DestIP = jargs.Value<String>("DestIP");
                     }
                     if (jargs.GetValue("DestPort") != null)
                     {
-                        comm.DestPort = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("DestPort");
+                        comm.DestPort = jargs.Value<String>("DestPort");
                     }
                     if (jargs.GetValue("SerialPort") != null)
                     {
-                        comm.SerialPort = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("SerialPort");
+                        comm.SerialPort = jargs.Value<String>("SerialPort");
                     }
 
                     log = new POSLink.LogManagement();
@@ -151,7 +151,7 @@ namespace Gateway
                 {
                     POSLink.ReportRequest repReq = new POSLink.ReportRequest();
                     repReq.TransType = repReq.ParseTransType(op);
-                    repReq.EDCType = repReq.ParseEDCType(((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("EDCType"));
+                    repReq.EDCType = repReq.ParseEDCType(jargs.Value<String>("EDCType"));
 
                     link.ReportRequest = repReq;
                     POSLink.ProcessTransResult trans = link.ProcessTrans();
@@ -185,12 +185,12 @@ namespace Gateway
 
                     if ((jargs.GetValue("FromRefNum") != null) && (jargs.GetValue("ToRefNum") != null))
                     {
-                        int fromRefNum = ((Newtonsoft.Json.Linq.JToken)jargs).Value<int>("FromRefNum");
-                        int toRefNum = ((Newtonsoft.Json.Linq.JToken)jargs).Value<int>("ToRefNum");
+                        int fromRefNum = jargs.Value<int>("FromRefNum");
+                        int toRefNum = jargs.Value<int>("ToRefNum");
 
                         POSLink.ReportRequest repReq = new POSLink.ReportRequest();
                         repReq.TransType = repReq.ParseTransType(op);
-                        repReq.EDCType = repReq.ParseEDCType(((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("EDCType"));
+                        repReq.EDCType = repReq.ParseEDCType(jargs.Value<String>("EDCType"));
 
                         Newtonsoft.Json.Linq.JArray jarr = new Newtonsoft.Json.Linq.JArray();
 
@@ -234,10 +234,10 @@ namespace Gateway
                     {
                         POSLink.ReportRequest repReq = new POSLink.ReportRequest();
                         repReq.TransType = repReq.ParseTransType(op);
-                        repReq.EDCType = repReq.ParseEDCType(((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("EDCType"));
+                        repReq.EDCType = repReq.ParseEDCType(jargs.Value<String>("EDCType"));
 
-                        if (jargs.GetValue("PaymentType") != null) { repReq.PaymentType = repReq.ParsePaymentType(((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("PaymentType")); }
-                        if (jargs.GetValue("ECRRefNum") != null) { repReq.ECRRefNum = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("ECRRefNum"); }
+                        if (jargs.GetValue("PaymentType") != null) { repReq.PaymentType = repReq.ParsePaymentType(jargs.Value<String>("PaymentType")); }
+                        if (jargs.GetValue("ECRRefNum") != null) { repReq.ECRRefNum = jargs.Value<String>("ECRRefNum"); }
 
                         link.ReportRequest = repReq;
                         POSLink.ProcessTransResult trans = link.ProcessTrans();
@@ -275,22 +275,22 @@ namespace Gateway
                 POSLink.PaymentRequest payReq = new POSLink.PaymentRequest();
 
                 payReq.TransType = payReq.ParseTransType(op);
-                payReq.TenderType = payReq.ParseTenderType(((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("TenderType"));
+                payReq.TenderType = payReq.ParseTenderType(jargs.Value<String>("TenderType"));
 
-                if (jargs.GetValue("ECRRefNum") != null) { payReq.ECRRefNum = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("ECRRefNum"); }
+                if (jargs.GetValue("ECRRefNum") != null) { payReq.ECRRefNum = jargs.Value<String>("ECRRefNum"); }
 
                 if (op.Equals("SALE"))
                 {
-                    payReq.Amount = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("Amount");
+                    payReq.Amount = jargs.Value<String>("Amount");
 
-                    if (jargs.GetValue("TipAmt") != null) { payReq.TipAmt = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("TipAmt"); }
-                    if (jargs.GetValue("TaxAmt") != null) { payReq.TaxAmt = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("TaxAmt"); }
-                    if (jargs.GetValue("CashBackAmt") != null) { payReq.CashBackAmt = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("CashBackAmt"); }
-                    if (jargs.GetValue("SurchargeAmt") != null) { payReq.SurchargeAmt = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("SurchargeAmt"); }
+                    if (jargs.GetValue("TipAmt") != null) { payReq.TipAmt = jargs.Value<String>("TipAmt"); }
+                    if (jargs.GetValue("TaxAmt") != null) { payReq.TaxAmt = jargs.Value<String>("TaxAmt"); }
+                    if (jargs.GetValue("CashBackAmt") != null) { payReq.CashBackAmt = jargs.Value<String>("CashBackAmt"); }
+                    if (jargs.GetValue("SurchargeAmt") != null) { payReq.SurchargeAmt = jargs.Value<String>("SurchargeAmt"); }
 
                     String edat = "";
 
-                    if ("CREDIT".Equals(((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("TenderType")))
+                    if ("CREDIT".Equals(jargs.Value<String>("TenderType")))
                     {
                         String sigDir = Gateway.Pax.root + @"/sigs";
                         if (!System.IO.Directory.Exists(sigDir))
@@ -306,7 +306,7 @@ namespace Gateway
                     // extended data
                     if (jargs.GetValue("TipRequest") != null)
                     {
-                        edat = edat + @"<TipRequest>" + ((Newtonsoft.Json.Linq.JToken)jargs).Value<int>("TipRequest").ToString() + @"</TipRequest>";
+                        edat = edat + @"<TipRequest>" + jargs.Value<int>("TipRequest").ToString() + @"</TipRequest>";
                     }
 
                     payReq.ExtData = edat;
@@ -314,23 +314,23 @@ namespace Gateway
 
                 if (op.Equals("VOID"))
                 {
-                    payReq.OrigRefNum = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("OrigRefNum");
+                    payReq.OrigRefNum = jargs.Value<String>("OrigRefNum");
                 }
 
                 if (op.Equals("ADJUST"))
                 {
-                    payReq.Amount = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("Amount");
-                    payReq.OrigRefNum = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("OrigRefNum");
+                    payReq.Amount = jargs.Value<String>("Amount");
+                    payReq.OrigRefNum = jargs.Value<String>("OrigRefNum");
                 }
 
                 if (op.Equals("RETURN"))
                 {
-                    payReq.Amount = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("Amount");
+                    payReq.Amount = jargs.Value<String>("Amount");
                 }
 
                 if (op.Equals("ISSUE"))
                 {
-                    payReq.Amount = ((Newtonsoft.Json.Linq.JToken)jargs).Value<String>("Amount");
+                    payReq.Amount = jargs.Value<String>("Amount");
                 }
 
                 link.PaymentRequest = payReq;
