@@ -79,7 +79,7 @@ namespace Melsalio
 		private static bool PrintRaw(string name, string printer, string text)
 		{
 			bool ok = false;
-			IntPtr h = new IntPtr(0);
+			IntPtr h = IntPtr.Zero;
 			if (OpenPrinter(printer, out h, IntPtr.Zero))
 			{
 				DOCINFOA di = new DOCINFOA();
@@ -141,16 +141,15 @@ namespace Melsalio
 		{
 			// Arbitrary. It would have been better to pass some context.
 			int margin = ev.PageBounds.Width > 350 ? 25 : 0;
-			// This is the height of one line in page units despite the name; lpp is then how many
-			// lines fit, e.g. 1100 high with 12.5 per line gives 88.
-			float linesPerPage = font.GetHeight(ev.Graphics);
-			float lpp = (ev.PageBounds.Height - 2 * margin) / linesPerPage;
-			for (int i = 0; i < lpp && line < lines.Length; i++)
+			// The height of one line in page units; linesPerPage is then how many lines fit, e.g.
+			// 1100 high with 12.5 per line gives 88.
+			float lineHeight = font.GetHeight(ev.Graphics);
+			float linesPerPage = (ev.PageBounds.Height - 2 * margin) / lineHeight;
+			for (int i = 0; i < linesPerPage && line < lines.Length; i++)
 			{
-				// Despite the name, this is the vertical position of row i within the current
-				// page.
-				float x = margin + i * linesPerPage;
-				ev.Graphics.DrawString(lines[line], font, Brushes.Black, margin, x, new StringFormat());
+				// The vertical position of row i within the current page.
+				float y = margin + i * lineHeight;
+				ev.Graphics.DrawString(lines[line], font, Brushes.Black, margin, y, new StringFormat());
 				line++;
 			}
 			// Printing continues on a new page while lines remain, and line carries the position
