@@ -130,10 +130,10 @@ namespace Melsalio
 				modem.DiscardOutBuffer ();
 				modem.DiscardInBuffer ();
 				data += "\r";
-				char[] array0 = data.ToCharArray ();
-				byte[] array1 = new byte[data.Length];
-				for (int i = 0; i < array0.Length; i++) array1 [i] = Convert.ToByte (array0 [i]);
-				modem.Write (array1, 0, data.Length);
+				char[] chars = data.ToCharArray ();
+				byte[] bytes = new byte[data.Length];
+				for (int i = 0; i < chars.Length; i++) bytes [i] = Convert.ToByte (chars [i]);
+				modem.Write (bytes, 0, data.Length);
 				return data.Length;
 			}
 			catch(Exception) {}
