@@ -17,18 +17,18 @@ namespace Gateway {
             
 			try {
                 int timeout = 0;
-                string[] addresses = url.Split('|');
-                if (addresses.Length > 1)
+                string[] parts = url.Split('|');
+                if (parts.Length > 1)
                 {
-                    url = addresses[0];
-                    timeout = int.Parse(addresses[1]);
+                    url = parts[0];
+                    timeout = int.Parse(parts[1]);
                 }
                 
-                addresses = url.Split(':');
+                parts = url.Split(':');
 				tcp = new TcpClient();
                 // The connect wait is capped at 3000 ms; if it has not finished by then or was
                 // refused, Connected is false and the caller gets ERROR_CONNECTION.
-                try { tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
+                try { tcp.ConnectAsync(parts[0], int.Parse(parts[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
 
 				if (!tcp.Connected) {
 					data = "ERROR_CONNECTION";
@@ -41,8 +41,8 @@ namespace Gateway {
 					stream.Flush();
 					// Only one Read is made, so a reply longer than 5000 bytes or split across
 					// packets comes back truncated.
-					int index = stream.Read(bytes, 0, bytes.Length);
-					data = Encoding.ASCII.GetString(bytes, 0, index);
+					int read = stream.Read(bytes, 0, bytes.Length);
+					data = Encoding.ASCII.GetString(bytes, 0, read);
 				}
 			} catch (Exception ex) {
                 Console.WriteLine(ex.StackTrace);
@@ -70,9 +70,9 @@ namespace Gateway {
 			string data = "";
             
 			try {
-				string[] addresses = url.Split(':');
+				string[] parts = url.Split(':');
                 tcp = new TcpClient();
-                try { tcp.ConnectAsync(addresses[0], int.Parse(addresses[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
+                try { tcp.ConnectAsync(parts[0], int.Parse(parts[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
 
 				if (!tcp.Connected) {
 					data = "ERROR_CONNECTION";
@@ -81,8 +81,8 @@ namespace Gateway {
 					int length = Encoding.ASCII.GetBytes(args, 0, args.Length, bytes, 0);
 					stream.Write(bytes, 0, length);
 					stream.Flush();
-					int index = await stream.ReadAsync(bytes, 0, bytes.Length);
-					data = Encoding.ASCII.GetString(bytes, 0, index);
+					int read = await stream.ReadAsync(bytes, 0, bytes.Length);
+					data = Encoding.ASCII.GetString(bytes, 0, read);
 				}
 			} catch (Exception ex) {
 			    Console.WriteLine(ex.StackTrace);

@@ -17,18 +17,18 @@ namespace Gateway {
             string response = "";
             try {
                 int timeout = 0;
-                string[] aux = url.Split('|');
-                if (aux.Length > 1) {
-                    url = aux[0];
-                    timeout = int.Parse(aux[1]);
+                string[] parts = url.Split('|');
+                if (parts.Length > 1) {
+                    url = parts[0];
+                    timeout = int.Parse(parts[1]);
                 }
 
-                aux = url.Split(':');
+                parts = url.Split(':');
 
                 tcp = new TcpClient();
                 // Waits at most 3000 ms for the connection. Connected is checked next: a timeout
                 // or a refused connection leaves it false.
-                try { tcp.ConnectAsync(aux[0], int.Parse(aux[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
+                try { tcp.ConnectAsync(parts[0], int.Parse(parts[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
                 if (!tcp.Connected) {
                     response = "ERROR_CONNECTION";
                 } else {
@@ -88,10 +88,10 @@ namespace Gateway {
 
             string response = "";
             try {
-                string[] aux = url.Split(':');
+                string[] parts = url.Split(':');
 
                 tcp = new TcpClient();
-                try { tcp.ConnectAsync(aux[0], int.Parse(aux[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
+                try { tcp.ConnectAsync(parts[0], int.Parse(parts[1])).Wait(3000); } catch (Exception refused) when (refused is SocketException || refused is AggregateException) { }
                 if (!tcp.Connected) {
                     response = "ERROR_CONNECTION";
                 } else {
