@@ -11,7 +11,7 @@ namespace Kiosko.Tests
 {
     public class WindowTests
     {
-        // Job 1: the program starts its window and keeps running until it is closed.
+        // The program starts its window and keeps running until it is closed.
         [Fact]
         public void ProgramOpensTheWindow()
         {
@@ -24,7 +24,7 @@ namespace Kiosko.Tests
             }
         }
 
-        // Job 2: a callback made from another thread is run on the window's UI thread.
+        // A callback made from another thread is run on the window's UI thread.
         [Fact]
         public void CallbackFromAnotherThreadReachesTheWindow()
         {
@@ -41,7 +41,7 @@ namespace Kiosko.Tests
             }
         }
 
-        // Job 3: files written, read, copied and deleted through the window's methods.
+        // Files written, read, copied and deleted through the window's methods.
         [Fact]
         public void FilesThroughTheWindow()
         {
